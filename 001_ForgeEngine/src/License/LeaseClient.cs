@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text.Json;
+
+namespace Forge.Engine.License;
+
+public enum WorkerAnswer { KeyGood, Expired, Revoked, NoPlan, Refused, Unreachable }
+
+/// Asks. Never decides. A 200 is KeyGood; a 401 or 403 says why, and every other
+/// status is Unreachable.
+public sealed class LeaseClient(HttpClient http, string baseUrl)
+{
+    readonly string root = baseUrl.TrimEnd('/');
+
+    async Task<WorkerAnswer> CheckAsync(string key, CancellationToken stop)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, root + "/v1/check");
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+        using var r = await http.SendAsync(req, stop);
+        // Only 200 unlocks; everything else goes through RefusalAsync.
+        return r.StatusCode is HttpStatusCode.OK ? WorkerAnswer.KeyGood : await RefusalAsync(r, stop);
+    }
+
+    /// The worker says why in the body of every 401 and 403. A body we can't read is
+    /// Unreachable, one without a reason is Refused — never an unlock.
+    static async Task<WorkerAnswer> RefusalAsync(HttpResponseMessage r, CancellationToken stop)
+    {
+        // Other statuses, such as 500 or a redirect, are Unreachable, not a refusal.
+        if (r.StatusCode is not (HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)) return WorkerAnswer.Unreachable;
+        try
+        {
+            using var d = JsonDocument.Parse(await r.Content.ReadAsByteArrayAsync(stop));
+            // An unknown reason or a non-string error maps to Refused.
+            return d.RootElement.TryGetProperty("error", out var e) ? e.GetString() switch
+            { "expired" => WorkerAnswer.Expired, "revoked" => WorkerAnswer.Revoked, "plan" => WorkerAnswer.NoPlan,
+              _ => WorkerAnswer.Refused } : WorkerAnswer.Refused;
+        }
+        catch (JsonException) { return WorkerAnswer.Unreachable; }
+    }
+}

@@ -38,6 +38,34 @@ public sealed partial class NgCipher
     public void Decrypt(Span<byte> data, string name, uint length)
         => Decrypt(data, keys[KeyIndex(name, length)]);
 
+    /// <summary>
+    /// Runs every whole 16-byte block through the seventeen rounds; a trailing partial block is
+    /// left as it is. The key holds one round key of four little-endian words per round.
+    /// </summary>
+    private void Decrypt(Span<byte> data, byte[] key)
+    {
+        Span<byte> block = stackalloc byte[16];
+        for (var at = 0; at + 16 <= data.Length; at += 16)
+        {
+            var b = data.Slice(at, 16);
+            for (var r = 0; r < GameKeys.NgRounds; r++)
+            {
+                b.CopyTo(block);
+                var perm = r is 0 or 1 or 16 ? Straight : Shifted;
+                for (var j = 0; j < 4; j++)
+                {
+                    var w = BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(r * 16 + 4 * j));
+                    for (var i = 0; i < 4; i++)
+                    {
+                        var p = perm[4 * j + i];
+                        w ^= tables[(r * 16 + p) * 256 + block[p]];
+                    }
+                    BinaryPrimitives.WriteUInt32LittleEndian(b[(4 * j)..], w);
+                }
+            }
+        }
+    }
+
     private static readonly int[] Straight = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 };
     private static readonly int[] Shifted = { 0, 7, 10, 13, 1, 4, 11, 14, 2, 5, 8, 15, 3, 6, 9, 12 };
 }

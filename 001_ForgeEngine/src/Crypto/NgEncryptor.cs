@@ -38,6 +38,35 @@ public sealed partial class NgEncryptor
     public void Encrypt(Span<byte> data, string name, uint length)
         => Encrypt(data, keys[KeyIndex(name, length)]);
 
+    /// <summary>
+    /// Undoes <see cref="NgCipher"/>'s rounds from the last to the first on every whole 16-byte
+    /// block; a trailing partial block is left as it is.
+    /// </summary>
+    private void Encrypt(Span<byte> data, byte[] key)
+    {
+        Span<byte> block = stackalloc byte[16];
+        for (var at = 0; at + 16 <= data.Length; at += 16)
+        {
+            var b = data.Slice(at, 16);
+            for (var r = GameKeys.NgRounds - 1; r >= 0; r--)
+            {
+                var perm = IsStraight(r) ? Straight : Shifted;
+                for (var j = 0; j < 4; j++)
+                {
+                    var y = BinaryPrimitives.ReadUInt32LittleEndian(b[(4 * j)..])
+                        ^ BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(r * 16 + 4 * j));
+                    var x = IsStraight(r) ? AffineOf(r, j).Invert(y) : PairsOf(r, j).Invert(y);
+                    for (var i = 0; i < 4; i++) block[perm[4 * j + i]] = (byte)(x >> (8 * i));
+                }
+                block.CopyTo(b);
+            }
+        }
+    }
+
+    private Affine AffineOf(int r, int j) { lock (gate) return affine[r, j] ??= new Affine(tables[r], 4 * j); }
+
+    private PairIndex PairsOf(int r, int j) { lock (gate) return pairs[r, j] ??= new PairIndex(tables[r], Shifted[(4 * j)..(4 * j + 4)]); }
+
     private static readonly int[] Straight = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 };
     private static readonly int[] Shifted = { 0, 7, 10, 13, 1, 4, 11, 14, 2, 5, 8, 15, 3, 6, 9, 12 };
 

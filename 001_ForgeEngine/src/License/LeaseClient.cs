@@ -4,8 +4,6 @@ using System.Text.Json;
 
 namespace Forge.Engine.License;
 
-public enum WorkerAnswer { KeyGood, Expired, Revoked, NoPlan, Refused, Unreachable }
-
 /// Asks. Never decides. A 200 is KeyGood; a 401 or 403 says why, and every other
 /// status is Unreachable.
 public sealed class LeaseClient(HttpClient http, string baseUrl)
@@ -20,6 +18,30 @@ public sealed class LeaseClient(HttpClient http, string baseUrl)
         // Only 200 unlocks; everything else goes through RefusalAsync.
         return r.StatusCode is HttpStatusCode.OK ? WorkerAnswer.KeyGood : await RefusalAsync(r, stop);
     }
+
+    /// Asks the worker for this machine's lease. A 200 is KeyGood with the body as the lease; a
+    /// transport failure is Unreachable, and a cancel is passed up.
+    public async Task<(WorkerAnswer, byte[]? lease)> AskAsync(string key, byte[] pc, CancellationToken stop, byte[]? wrap,
+        IReadOnlyList<string>? packs)
+    {
+        try
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Post, root + "/v1/lease");
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+            req.Content = new StringContent(JsonSerializer.Serialize(new { pc = Hex(pc), wrap = wrap is null ? null : Hex(wrap), packs }),
+                System.Text.Encoding.UTF8, "application/json");
+            using var r = await http.SendAsync(req, stop);
+            return r.StatusCode is HttpStatusCode.OK
+                ? (WorkerAnswer.KeyGood, await r.Content.ReadAsByteArrayAsync(stop))
+                : (await RefusalAsync(r, stop), null);
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException && !stop.IsCancellationRequested)
+        {
+            return (WorkerAnswer.Unreachable, null);
+        }
+    }
+
+    static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
 
     /// The worker says why in the body of every 401 and 403. A body we can't read is
     /// Unreachable, one without a reason is Refused — never an unlock.

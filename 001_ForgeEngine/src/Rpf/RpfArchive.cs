@@ -404,7 +404,7 @@ public enum RpfEncryption : uint
     Aes = 0x0ffffff9,
     Ng = 0x0fefffff,
     /// <summary>FiveM's own encryption; kept so opening one says that rather than decoding garbage.</summary>
-    Cfxp = 0x43465850,
+    Cfxp = 0x50584643,
 }
 
 /// <summary>A file or folder in an <see cref="RpfArchive"/> table.</summary>

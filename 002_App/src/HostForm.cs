@@ -649,3 +649,9 @@ internal sealed class HostForm : Form
         }
     }
 }
+
+/// <summary>A self-test result: whether it passed, and why not.</summary>
+internal sealed record JsonRecord<T1, T2>(T1 ok, T2 error);
+
+/// <summary>Where a self-test screenshot was written.</summary>
+internal sealed record JsonRecord<T>(T path);

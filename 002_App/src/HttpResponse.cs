@@ -121,4 +121,7 @@ namespace App {
         }
         private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web);
     }
+
+    /// <summary>The body of an error response.</summary>
+    internal sealed record ErrorPayload<T1, T2>(T1 code, T2 message);
 }

@@ -383,7 +383,7 @@ internal sealed class InstallBridge : IDisposable
             string output = Path.Combine(staging, archive.Replace('/', '\\'));
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
             RpfPatcher.Replace(source, changed, _game, output, Path.GetFileName(source));
-            copies.Add(new CommandRunner.Copy(output, archive, CommandRunner.HashFile(output)));
+            copies.Add(new CommandRunner.Copy(output, archive, CommandRunner.Sha256(output)));
         }
         return copies;
     }
@@ -403,7 +403,7 @@ internal sealed class InstallBridge : IDisposable
             // The backup is used only while the game's file still hashes to what this tool
             // installed. If something else has rewritten it since, the current file is read
             // instead.
-            return CommandRunner.HashFile(Path.Combine(install.Folder, archive.Replace('/', '\\'))) == change.InstalledSha256
+            return CommandRunner.Sha256(Path.Combine(install.Folder, archive.Replace('/', '\\'))) == change.InstalledSha256
                 ? backup : null;
         }
         catch (IOException)
@@ -670,7 +670,7 @@ internal sealed class InstallBridge : IDisposable
             string? current;
             try
             {
-                current = CommandRunner.HashFile(Path.Combine(install.Folder, change.Path.Replace('/', '\\')));
+                current = CommandRunner.Sha256(Path.Combine(install.Folder, change.Path.Replace('/', '\\')));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -681,7 +681,7 @@ internal sealed class InstallBridge : IDisposable
             // Any other state drops the tracking entry.
             if (current == change.InstalledSha256 && File.Exists(backup))
             {
-                copies.Add(new CommandRunner.Copy(backup, change.Path, CommandRunner.HashFile(backup)));
+                copies.Add(new CommandRunner.Copy(backup, change.Path, CommandRunner.Sha256(backup)));
             }
             else
             {
@@ -708,7 +708,7 @@ internal sealed class InstallBridge : IDisposable
         _files = null;
         try
         {
-            return await CommandRunner.RunAsync(new CommandRunner.Job(install.Folder, copies.ToArray()));
+            return await CommandRunner.ApplyAsync(new CommandRunner.Job(install.Folder, copies.ToArray()));
         }
         catch (IOException ex)
         {
@@ -954,6 +954,183 @@ internal sealed class InstallBridge : IDisposable
         if (!Directory.Exists(folder))
             return Array.Empty<string>();
         return Directory.EnumerateFileSystemEntries(folder).Select(p => Path.GetFileName(p)).ToArray();
+    }
+
+    /// <summary>
+    /// The bridge's router: the path after the API prefix names one handler, which is handed the
+    /// request's query and body. An unknown route is 404.
+    /// </summary>
+    public async Task<HttpResponse> HandleRequestAsync(string method, Uri uri, byte[] body)
+    {
+        string route = uri.AbsolutePath.Substring(StringTable.GetString395().Length);
+        _routes ??= Routes();
+        return _routes.TryGetValue(route, out Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>? handler)
+            ? await handler(System.Web.HttpUtility.ParseQueryString(uri.Query), body)
+            : HttpResponse.Error(404, StringTable.GetString61(), StringTable.GetString547() + route);
+    }
+
+    private Dictionary<string, Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>>? _routes;
+
+    private Dictionary<string, Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>> Routes()
+    {
+        static Task<HttpResponse> Done(object value) => Task.FromResult(HttpResponse.Json(value, 200));
+        static Task<HttpResponse> Raw(byte[] data) => Task.FromResult(HttpResponse.Bytes(data));
+        static string Arg(System.Collections.Specialized.NameValueCollection q) => q[StringTable.GetString541()] ?? StringTable.GetString40();
+        static string? Job(System.Collections.Specialized.NameValueCollection q) => q[StringTable.GetString542()];
+        var ok = new { ok = true };
+        return new(StringComparer.Ordinal)
+        {
+            // window
+            [StringTable.GetString145()] = async (_, _) => { await (_detect ??= StartDetect()); return HttpResponse.Json(Status(), 200); },
+            [StringTable.GetString146()] = async (_, _) => { await (_detect = StartDetect()); return HttpResponse.Json(Status(), 200); },
+            [StringTable.GetString147()] = (_, _) => { QuitRequested?.Invoke(); return Done(ok); },
+            [StringTable.GetString148()] = (_, _) => { ShowRequested?.Invoke(); return Done(ok); },
+            [StringTable.GetString149()] = (q, _) => { HoldOnClose = bool.TryParse(q[StringTable.GetString546()], out bool hold) && hold; return Done(ok); },
+            [StringTable.GetString150()] = (_, b) => { CheckDone?.Invoke(Encoding.UTF8.GetString(b)); return Done(ok); },
+            [StringTable.GetString151()] = (q, _) => SelftestShot?.Invoke(Arg(q))
+                ?? Task.FromResult(HttpResponse.Error(404, StringTable.GetString61(), StringTable.GetString391())),
+            [StringTable.GetString152()] = (q, _) => { HostForm.OpenExternalUrl(Arg(q)); return Done(ok); },
+            [StringTable.GetString153()] = (q, b) => Task.FromResult(SaveFile(Arg(q), b)),
+            [StringTable.GetString154()] = (_, _) => Done(ProcessStatus()),
+            // game
+            [StringTable.GetString155()] = (_, _) => Done(FindGames()),
+            [StringTable.GetString156()] = async (q, _) => HttpResponse.Json(ListCandidates(
+                await Task.Run(() => GameInstall.SearchDrives(null, 6, BackgroundJobs.TokenOf(Job(q) ?? StringTable.GetString40())))), 200),
+            [StringTable.GetString157()] = (q, _) => SelectGameFolderAsync(q[StringTable.GetString541()]),
+            [StringTable.GetString158()] = (_, _) => BrowseKeyFolderAsync(),
+            [StringTable.GetString159()] = (_, _) => BrowseCodeWalkerFolderAsync(),
+            [StringTable.GetString160()] = (q, _) => Done(Files().List(Arg(q))),
+            [StringTable.GetString161()] = (_, b) => Raw(ReadBatch(b)),
+            [StringTable.GetString162()] = (q, _) => Raw(ReadArchiveEntry(Arg(q))),
+            [StringTable.GetString163()] = (q, _) => Task.FromResult(IndexGame(Arg(q))),
+            [StringTable.GetString164()] = (q, b) => DiffArchiveAsync(Arg(q), b),
+            [StringTable.GetString165()] = async (_, b) =>
+            {
+                // The window holds in the tray while the install runs.
+                HoldOnClose = true;
+                try { return await InstallPackAsync(b); }
+                finally { HoldOnClose = false; }
+            },
+            [StringTable.GetString166()] = (_, b) => RestoreFilesAsync(b.Length == 0 ? null : JsonSerializer.Deserialize<string[]>(b, Json)),
+            [StringTable.GetString167()] = (_, _) => Done(new ChangeTracker((_install ?? throw new DirectoryNotFoundException(StringTable.GetString101())).Folder).GetStatuses()),
+            // live files
+            [StringTable.GetString168()] = async (q, _) => LiveFilePath(Arg(q)) is { } live && File.Exists(live)
+                ? HttpResponse.Bytes(await File.ReadAllBytesAsync(live))
+                : HttpResponse.Error(404, StringTable.GetString61(), StringTable.GetString480()),
+            [StringTable.GetString169()] = (q, b) => WriteLiveFileAsync(Arg(q), b),
+            [StringTable.GetString170()] = (q, _) => RestoreLiveFileAsync(Arg(q)),
+            // the FiveM app folder
+            [StringTable.GetString171()] = (q, _) => Done(ListAppFolder(Arg(q))),
+            [StringTable.GetString172()] = async (q, _) =>
+            {
+                string path = ResolveAppPath(Arg(q));
+                byte[] data = await File.ReadAllBytesAsync(path);
+                _stamps.Saw(path);
+                return HttpResponse.Bytes(data);
+            },
+            [StringTable.GetString173()] = (q, b) => WriteStampedAsync(ResolveAppPath(Arg(q)), b),
+            [StringTable.GetString174()] = (q, _) =>
+            {
+                DeleteAppFile(Arg(q));
+                _stamps.Forget(ResolveAppPath(Arg(q)));
+                return Done(ok);
+            },
+            [StringTable.GetString175()] = (q, _) => Done(new { sha256 = Hashes.Of(ResolveAppPath(Arg(q))) }),
+            [StringTable.GetString176()] = async (q, _) =>
+            {
+                string job = Job(q) ?? StringTable.GetString40();
+                try
+                {
+                    CancellationToken stop = BackgroundJobs.TokenOf(job);
+                    string target = ResolveAppPath(Arg(q));
+                    Downloader.Key = LicenseKeyStore.Load();
+                    string source = await FetchPackFileAsync(q[StringTable.GetString543()] ?? StringTable.GetString40(),
+                        q[StringTable.GetString544()] ?? StringTable.GetString40(), q[StringTable.GetString545()], stop);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    long bytes = await FileCopy.ToPartAsync(source, target + StringTable.GetString57(), stop);
+                    File.Move(target + StringTable.GetString57(), target, true);
+                    _stamps.Saw(target);
+                    return HttpResponse.Json(new { bytes }, 200);
+                }
+                finally
+                {
+                    BackgroundJobs.End(job);
+                }
+            },
+            // data files
+            [StringTable.GetString177()] = async (q, _) =>
+            {
+                string path = ResolveDataFile(Arg(q));
+                byte[] data = await File.ReadAllBytesAsync(path);
+                _stamps.Saw(path);
+                return HttpResponse.Bytes(data);
+            },
+            [StringTable.GetString178()] = (q, b) => WriteStampedAsync(ResolveDataFile(Arg(q)), b),
+            [StringTable.GetString179()] = (q, _) => Done(Directory.Exists(ResolveDataFile(Arg(q), true))
+                ? Directory.EnumerateFileSystemEntries(ResolveDataFile(Arg(q), true)).Select(p => Path.GetFileName(p)).ToArray()
+                : Array.Empty<string>()),
+            [StringTable.GetString180()] = (q, _) =>
+            {
+                string path = ResolveDataFile(Arg(q));
+                File.Delete(path);
+                _stamps.Forget(path);
+                return Done(ok);
+            },
+            // packs
+            [StringTable.GetString181()] = (_, _) => Raw(PackIndex.Value.Active.Json),
+            [StringTable.GetString182()] = async (_, _) =>
+                HttpResponse.Json(await PackIndex.Value.RefreshAsync(Http, PacksUrl, LicenseKeyStore.Load() ?? StringTable.GetString40(), true), 200),
+            [StringTable.GetString183()] = (_, _) => Done(Downloader.Kept().Select(k => new { sha256 = k.Sha256, size = k.Size }).ToArray()),
+            [StringTable.GetString184()] = (_, b) => Done(new { freed = Downloader.Drop(JsonSerializer.Deserialize<string[]>(b, Json) ?? []) }),
+            [StringTable.GetString185()] = (_, _) => Done(new { done = Downloader.Progress.Done, of = Downloader.Progress.Of }),
+            [StringTable.GetString186()] = (q, _) => { BackgroundJobs.Cancel(Job(q) ?? StringTable.GetString40()); return Done(ok); },
+            [StringTable.GetString187()] = (_, _) => ReadSignedFileAsync(false),
+            [StringTable.GetString188()] = (_, _) => ReadSignedFileAsync(true),
+            // account
+            [StringTable.GetString189()] = (_, _) => Done(AccountManager.GetAccountStatus()),
+            [StringTable.GetString190()] = async (_, _) => HttpResponse.Json(await AccountManager.StartLinkAsync(), 200),
+            [StringTable.GetString191()] = async (_, _) => HttpResponse.Json(await AccountManager.PollLinkAsync(), 200),
+            [StringTable.GetString192()] = async (_, _) => { await AccountManager.SignOutAsync(); return HttpResponse.Json(ok, 200); },
+            [StringTable.GetString193()] = async (_, b) =>
+                new HttpResponse(200, StringTable.GetString93(), Encoding.UTF8.GetBytes(await AccountManager.ExportDataAsync(b))),
+            // licence
+            [StringTable.GetString194()] = async (_, _) =>
+            {
+                Forge.Engine.License.LeaseOutcome outcome = await LicenseService.AcquireLeaseAsync();
+                return HttpResponse.Json(new
+                {
+                    remove = outcome.Decision.Remove,
+                    why = outcome.Decision.Why,
+                    answer = outcome.Answer.ToString(),
+                    leaseEnds = outcome.LeaseEnds,
+                }, 200);
+            },
+            // updates
+            [StringTable.GetString195()] = async (_, _) => HttpResponse.Json(await AppUpdater.GetUpdateStatusAsync(), 200),
+            [StringTable.GetString196()] = async (q, _) =>
+            {
+                string job = Job(q) ?? StringTable.GetString40();
+                try { await AppUpdater.DownloadAndApplyAsync(true, BackgroundJobs.TokenOf(job)); }
+                finally { BackgroundJobs.End(job); }
+                return HttpResponse.Json(ok, 200);
+            },
+            [StringTable.GetString197()] = (_, _) => Done(new { percent = AppUpdater.Percent }),
+        };
+    }
+
+    /// <summary>
+    /// Writes a file read through the bridge, unless it changed since it was read (409); a side
+    /// file is moved over it, and the new state is remembered.
+    /// </summary>
+    private async Task<HttpResponse> WriteStampedAsync(string path, byte[] data)
+    {
+        if (!_stamps.MayWrite(path))
+            return HttpResponse.Error(409, StringTable.GetString461(), StringTable.GetString548());
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllBytesAsync(path + StringTable.GetString57(), data);
+        File.Move(path + StringTable.GetString57(), path, true);
+        _stamps.Saw(path);
+        return HttpResponse.Json(new { bytes = data.Length }, 200);
     }
 
     public void Dispose() => _files?.Dispose();

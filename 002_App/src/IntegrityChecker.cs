@@ -119,11 +119,7 @@ internal static class IntegrityChecker
             Environment.SetEnvironmentVariable(name, null);
         }
 
-        var clean = i.A();
-        clean.UiFolder = null;
-        clean.DevUrl = null;
-
-        return clean;
+        return i with { UiFolder = null, DevUrl = null };
     }
 
     /// <summary>

@@ -12,6 +12,25 @@ internal static class SplashRunner
 
     private const string FailedRemovalNotice = "グラフィックと MODS を外せませんでした。FiveM.app の中に残っています。";
 
+    /// <summary>
+    /// Runs the check behind the splash, says when the removal was blocked or failed, and clears
+    /// the temporary extraction.
+    /// </summary>
+    public static void Run()
+    {
+        var verdict = RunSplash();
+        if (verdict == StringTable.GetString306())
+        {
+            ShowWarning(BlockedRemovalNotice);
+        }
+        else if (verdict != StringTable.GetString307() && verdict != StringTable.GetString309())
+        {
+            ShowWarning(FailedRemovalNotice);
+        }
+
+        DeleteTemporaryExtraction();
+    }
+
     private static string RunSplash()
     {
         AppStartup.ConfigureApplication();

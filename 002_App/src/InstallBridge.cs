@@ -1021,13 +1021,7 @@ internal sealed class InstallBridge : IDisposable
             [StringTable.GetString170()] = (q, _) => RestoreLiveFileAsync(Arg(q)),
             // the FiveM app folder
             [StringTable.GetString171()] = (q, _) => Done(ListAppFolder(Arg(q))),
-            [StringTable.GetString172()] = async (q, _) =>
-            {
-                string path = ResolveAppPath(Arg(q));
-                byte[] data = await File.ReadAllBytesAsync(path);
-                _stamps.Saw(path);
-                return HttpResponse.Bytes(data);
-            },
+            [StringTable.GetString172()] = (q, _) => ReadStampedAsync(ResolveAppPath(Arg(q))),
             [StringTable.GetString173()] = (q, b) => WriteStampedAsync(ResolveAppPath(Arg(q)), b),
             [StringTable.GetString174()] = (q, _) =>
             {
@@ -1058,13 +1052,7 @@ internal sealed class InstallBridge : IDisposable
                 }
             },
             // data files
-            [StringTable.GetString177()] = async (q, _) =>
-            {
-                string path = ResolveDataFile(Arg(q));
-                byte[] data = await File.ReadAllBytesAsync(path);
-                _stamps.Saw(path);
-                return HttpResponse.Bytes(data);
-            },
+            [StringTable.GetString177()] = (q, _) => ReadStampedAsync(ResolveDataFile(Arg(q))),
             [StringTable.GetString178()] = (q, b) => WriteStampedAsync(ResolveDataFile(Arg(q)), b),
             [StringTable.GetString179()] = (q, _) => Done(Directory.Exists(ResolveDataFile(Arg(q), true))
                 ? Directory.EnumerateFileSystemEntries(ResolveDataFile(Arg(q), true)).Select(p => Path.GetFileName(p)).ToArray()
@@ -1116,6 +1104,14 @@ internal sealed class InstallBridge : IDisposable
             },
             [StringTable.GetString197()] = (_, _) => Done(new { percent = AppUpdater.Percent }),
         };
+    }
+
+    /// <summary>A file's bytes, remembering its state so a later write can tell whether it changed.</summary>
+    private async Task<HttpResponse> ReadStampedAsync(string path)
+    {
+        byte[] data = await File.ReadAllBytesAsync(path);
+        _stamps.Saw(path);
+        return HttpResponse.Bytes(data);
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ public class LicenseTests
         ? [4, .. p.Q.X!, .. p.Q.Y!] : [];
 
     /// A key in the right shape whose signature is zeros: it reads, and never verifies.
-    static string Shaped(string id, long ends = 0, byte version = 1, int extra = 0)
+    internal static string Shaped(string id, long ends = 0, byte version = 1, int extra = 0)
     {
         var b = new List<byte>();
         b.AddRange("MIOK"u8.ToArray());

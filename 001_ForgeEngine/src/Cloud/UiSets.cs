@@ -73,7 +73,8 @@ public sealed partial record UiSet(long Serial, string? MinApp, IReadOnlySet<str
 /// <summary>Site asset sets on disk: one directory per serial, pick the verified newest.</summary>
 public sealed class UiSets(string root, byte[]? publicKey, Version app, IReadOnlySet<string> routes)
 {
-    public static ReadOnlySpan<byte> Magic => "LORSANIA"u8;
+    /// <summary>The four bytes a UI set's signed frame starts with, where a pack list has its own.</summary>
+    public static ReadOnlySpan<byte> Magic => "LORS"u8;
 
     /// <summary>Open a set against the trust root: signature, version gate,
     /// needed routes.</summary>

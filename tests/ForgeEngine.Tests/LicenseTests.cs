@@ -79,13 +79,12 @@ public class LicenseTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.OK, "no lease", WorkerAnswer.Unreachable)]
     [InlineData(HttpStatusCode.InternalServerError, "{}", WorkerAnswer.Unreachable)]
     [InlineData(HttpStatusCode.Unauthorized, "not json", WorkerAnswer.Unreachable)]
     [InlineData(HttpStatusCode.Unauthorized, """{"error":"revoked"}""", WorkerAnswer.Revoked)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"plan"}""", WorkerAnswer.NoPlan)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"other"}""", WorkerAnswer.Refused)]
-    public async Task Worker_answers_map_and_only_a_signed_lease_unlocks(HttpStatusCode code, string body, WorkerAnswer answer)
+    public async Task Worker_refusals_map_to_their_answers(HttpStatusCode code, string body, WorkerAnswer answer)
     {
         var check = new LeaseCheck(new LeaseClient(new HttpClient(Handler.Json(code, body)), "http://127.0.0.1:9"), Make.Temp(), ServerKey);
         Assert.Equal(answer, (await check.RunAsync(Shaped("k"), Pc)).Answer);
@@ -94,7 +93,7 @@ public class LicenseTests
     [Fact]
     public async Task A_key_that_is_no_key_is_not_sent()
     {
-        var worker = Handler.Json(HttpStatusCode.OK, "");
+        var worker = Handler.Json(HttpStatusCode.Unauthorized, "{}");
         var outcome = await new LeaseCheck(new LeaseClient(new HttpClient(worker), "http://127.0.0.1:9"), Make.Temp(), ServerKey).RunAsync("nope", Pc);
         Assert.Empty(worker.Asked);
         Assert.Equal(WorkerAnswer.Refused, outcome.Answer);

@@ -25,13 +25,13 @@ public static class KeyLoader
 
         if (keyFolder is not null)
         {
-            byte[]? File(string name, int length)
+            byte[]? Read(string name, int length)
             {
                 var path = Path.Combine(keyFolder, name);
                 try
                 {
-                    if (!System.IO.File.Exists(path)) return null;
-                    var b = System.IO.File.ReadAllBytes(path);
+                    if (!File.Exists(path)) return null;
+                    var b = File.ReadAllBytes(path);
                     if (b.Length == length) return b;
                     problems.Add($"{path}: {b.Length} bytes, not {length}");
                 }
@@ -41,11 +41,11 @@ public static class KeyLoader
 
             var found = new GameKeys
             {
-                Aes = File("gtav_aes_key.dat", GameKeys.AesKeyLength),
-                NgKeys = File("gtav_ng_key.dat", GameKeys.NgKeyCount * GameKeys.NgKeyLength) is { } ng ? NgKeys(ng) : null,
-                NgDecryptTables = File("gtav_ng_decrypt_tables.dat", TablesLength) is { } t ? Tables(t) : null,
-                HashLut = File("gtav_hash_lut.dat", GameKeys.HashLutLength),
-                AwcKey = File("gtav_awc_key.dat", 16) is { } awc ? AwcKey(awc) : null,
+                Aes = Read("gtav_aes_key.dat", GameKeys.AesKeyLength),
+                NgKeys = Read("gtav_ng_key.dat", GameKeys.NgKeyCount * GameKeys.NgKeyLength) is { } ng ? NgKeys(ng) : null,
+                NgDecryptTables = Read("gtav_ng_decrypt_tables.dat", TablesLength) is { } t ? Tables(t) : null,
+                HashLut = Read("gtav_hash_lut.dat", GameKeys.HashLutLength),
+                AwcKey = Read("gtav_awc_key.dat", 16) is { } awc ? AwcKey(awc) : null,
             };
             keys = keys.With(found);
             if (keys.HasAes) aesFrom = Path.Combine(keyFolder, "gtav_aes_key.dat");

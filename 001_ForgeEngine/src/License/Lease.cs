@@ -36,10 +36,14 @@ public sealed record Lease(string Id, long Issued, long Ends, byte[] Pc, byte[] 
     /// ECDSA P-256 over every byte before the signature, against the given key.
     /// A lease another key signed is a file, not a licence.
     public static bool Signed(ReadOnlySpan<byte> b, ReadOnlySpan<byte> raw)
+        // A body that does not parse is never checked.
+        => Read(b) is not null && Verify(b, raw);
+
+    /// The signature check itself, which a licence key shares.
+    internal static bool Verify(ReadOnlySpan<byte> b, ReadOnlySpan<byte> raw)
     {
-        // The key must be 65 bytes, an uncompressed point starting with 4; a body that does not
-        // parse is never checked.
-        if (raw.Length != 65 || raw[0] != 4 || Read(b) is null) return false;
+        // The key must be 65 bytes, an uncompressed point starting with 4.
+        if (raw.Length != 65 || raw[0] != 4) return false;
         using var z = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
             Q = new() { X = raw.Slice(1, 32).ToArray(), Y = raw.Slice(33).ToArray() } });
         return z.VerifyData(b[..^Sig], b[^Sig..], HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);

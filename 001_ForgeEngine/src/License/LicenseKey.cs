@@ -1,12 +1,11 @@
 using System.Buffers.Binary;
 using System.Buffers.Text;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Forge.Engine.License;
 
 /// A licence key as the user holds it: base64url text of a magic, version 1, the id and the
-/// day it ends, signed by the worker's key.
+/// day it ends, signed by the worker's key as a lease is.
 public sealed record LicenseKey(string Id, DateTimeOffset? Ends)
 {
     public const int Sig = 64;
@@ -28,18 +27,8 @@ public sealed record LicenseKey(string Id, DateTimeOffset? Ends)
         try { id = new UTF8Encoding(false, true).GetString(b, 6, n); }
         catch (DecoderFallbackException) { return null; }
         var ends = BinaryPrimitives.ReadInt64LittleEndian(b.AsSpan(6 + n));
-        if (publicKey is not null && !Signed(b, publicKey)) return null;
+        if (publicKey is not null && !Lease.Verify(b, publicKey)) return null;
         try { return new(id, ends == 0 ? null : DateTimeOffset.FromUnixTimeSeconds(ends)); }
         catch (ArgumentOutOfRangeException) { return null; }
-    }
-
-    /// ECDSA P-256 over every byte before the signature, as for a lease.
-    static bool Signed(byte[] b, byte[] raw)
-    {
-        if (raw.Length != 65 || raw[0] != 4) return false;
-        using var z = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
-            Q = new() { X = raw[1..33], Y = raw[33..] } });
-        return z.VerifyData(b.AsSpan(0, b.Length - Sig), b.AsSpan(b.Length - Sig), HashAlgorithmName.SHA256,
-            DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

@@ -39,7 +39,8 @@ public static class CodeWalkerMagic
         var data = Magic(dll) ?? throw new InvalidDataException($"{dll}: no magic resource");
 
         // Four fills of one generator, seeded with the AES key's one-at-a-time hash, are taken off.
-        var random = new Random((int)Jenkins(aes));
+        // FileNameHash through a table that maps each byte to itself is that hash.
+        var random = new Random((int)FileNameHash.Compute(System.Text.Encoding.Latin1.GetString(aes), Identity));
         var mask = new byte[data.Length];
         for (var k = 0; k < 4; k++)
         {
@@ -83,19 +84,5 @@ public static class CodeWalkerMagic
         return null;
     }
 
-    /// <summary>Jenkins' one-at-a-time hash.</summary>
-    static uint Jenkins(byte[] data)
-    {
-        uint h = 0;
-        foreach (var b in data)
-        {
-            h += b;
-            h += h << 10;
-            h ^= h >> 6;
-        }
-        h += h << 3;
-        h ^= h >> 11;
-        h += h << 15;
-        return h;
-    }
+    static readonly byte[] Identity = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
 }

@@ -39,7 +39,7 @@ public static class KeyLoader
                 return null;
             }
 
-            var found = new GameKeys
+            keys = new GameKeys
             {
                 Aes = Read("gtav_aes_key.dat", GameKeys.AesKeyLength),
                 NgKeys = Read("gtav_ng_key.dat", GameKeys.NgKeyCount * GameKeys.NgKeyLength) is { } ng ? NgKeys(ng) : null,
@@ -47,7 +47,6 @@ public static class KeyLoader
                 HashLut = Read("gtav_hash_lut.dat", GameKeys.HashLutLength),
                 AwcKey = Read("gtav_awc_key.dat", 16) is { } awc ? AwcKey(awc) : null,
             };
-            keys = keys.With(found);
             if (keys.HasAes) aesFrom = Path.Combine(keyFolder, "gtav_aes_key.dat");
             if (keys.HasNg) ngFrom = Path.Combine(keyFolder, "gtav_ng_key.dat");
         }

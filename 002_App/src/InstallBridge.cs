@@ -950,7 +950,11 @@ internal sealed class InstallBridge : IDisposable
 
     private string[] ListAppFolder(string relative)
     {
-        string folder = relative.Length == 0 ? ResolveAppPath(StringTable.GetString40()) : ResolveAppPath(relative);
+        return ListNames(relative.Length == 0 ? ResolveAppPath(StringTable.GetString40()) : ResolveAppPath(relative));
+    }
+
+    private static string[] ListNames(string folder)
+    {
         if (!Directory.Exists(folder))
             return Array.Empty<string>();
         return Directory.EnumerateFileSystemEntries(folder).Select(p => Path.GetFileName(p)).ToArray();
@@ -1054,9 +1058,7 @@ internal sealed class InstallBridge : IDisposable
             // data files
             [StringTable.GetString177()] = (q, _) => ReadStampedAsync(ResolveDataFile(Arg(q))),
             [StringTable.GetString178()] = (q, b) => WriteStampedAsync(ResolveDataFile(Arg(q)), b),
-            [StringTable.GetString179()] = (q, _) => Done(Directory.Exists(ResolveDataFile(Arg(q), true))
-                ? Directory.EnumerateFileSystemEntries(ResolveDataFile(Arg(q), true)).Select(p => Path.GetFileName(p)).ToArray()
-                : Array.Empty<string>()),
+            [StringTable.GetString179()] = (q, _) => Done(ListNames(ResolveDataFile(Arg(q), true))),
             [StringTable.GetString180()] = (q, _) =>
             {
                 string path = ResolveDataFile(Arg(q));

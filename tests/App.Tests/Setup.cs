@@ -6,12 +6,7 @@ static class Setup
 {
     /// <summary>AppPaths.DataFolder resolves under the local data folder: a fresh one, before any test.</summary>
     [ModuleInitializer]
-    internal static void FreshDataFolder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-    }
+    internal static void FreshDataFolder() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder());
 
     public static string Folder()
     {

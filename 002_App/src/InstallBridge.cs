@@ -217,7 +217,7 @@ internal sealed class InstallBridge : IDisposable
                 data = Files().Read(path);
             }
             catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException or RpfException
-                or IOException or KeysMissingException)
+                or IOException or KeysMissingException or UnauthorizedAccessException or ArgumentException)
             {
             }
             // A length of -1 marks an unreadable path; a readable empty file is written as length

@@ -111,9 +111,9 @@ internal sealed record LaunchOptions(
             i++;
         }
 
-        // Only absolute URIs pass, so a bare host with a port or a relative path is rejected here
-        // rather than at navigation.
-        if (devUrl != null && !Uri.TryCreate(devUrl, UriKind.Absolute, out _))
+        // Only absolute http or https URIs pass, so a bare host with a port (read as a scheme) or a
+        // relative path is rejected here rather than at navigation.
+        if (devUrl != null && !(Uri.TryCreate(devUrl, UriKind.Absolute, out var dev) && (dev.Scheme == Uri.UriSchemeHttp || dev.Scheme == Uri.UriSchemeHttps)))
             throw new ArgumentException(StringTable.GetString248());
         // The checks run only after the whole loop, so switches may appear in any order. The
         // self-test output may come after the flags that need it.

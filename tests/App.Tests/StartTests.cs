@@ -70,6 +70,7 @@ public class StartTests
         Assert.Equal(StringTable.GetString258(), Message(StringTable.GetString235(), Out, "out.json"));
         Assert.Equal(StringTable.GetString249(), Message(Shot, "shot.png"));
         Assert.Equal(StringTable.GetString248(), Message(StringTable.GetString220(), "pages/index.html"));
+        Assert.Equal(StringTable.GetString248(), Message(StringTable.GetString220(), "localhost:5173"));
     }
 
     [Fact]

@@ -33,6 +33,9 @@ public class GameTests
 
         Assert.Equal([new GameCandidate(legacy, true), new GameCandidate(enhanced, false)], GameInstall.SearchDrives([root]));
         Assert.Equal([new GameCandidate(enhanced, false)], GameInstall.SearchDrives([root], depth: 2));
+        // A game folder reached twice is still not walked, so a copy inside it stays unlisted.
+        Game(Path.Combine(legacy, "backup", "copy"));
+        Assert.Equal([new GameCandidate(legacy, true)], GameInstall.SearchDrives([legacy, legacy]));
     }
 
     [Fact]
@@ -46,6 +49,7 @@ public class GameTests
         Assert.Null(GameInstall.EpicLocationOf("""{"DisplayName":"Another Game","InstallLocation":"E:\\Epic\\Other"}"""));
         Assert.Null(GameInstall.EpicLocationOf("""{"DisplayName":"Grand Theft Auto V"}"""));
         Assert.Null(GameInstall.EpicLocationOf("not json"));
+        Assert.Null(GameInstall.EpicLocationOf("""{"DisplayName":"Grand Theft Auto V","InstallLocation":5}"""));
     }
 
     [Fact]
@@ -54,7 +58,8 @@ public class GameTests
         var game = Game(Make.Temp());
         File.WriteAllText(Path.Combine(game, "readme.txt"), "hello");
         var inner = Make.Rpf("inner.rpf", RpfEncryption.None, Keys, new F("deep/b.txt", "bee"u8.ToArray()));
-        var outer = Make.Rpf("x64a.rpf", RpfEncryption.Aes, Keys, new F("data/a.txt", "ay"u8.ToArray()), new F("data/inner.rpf", inner));
+        var outer = Make.Rpf("x64a.rpf", RpfEncryption.Aes, Keys, new F("data/a.txt", "ay"u8.ToArray()), new F("data/inner.rpf", inner),
+            new F("data/z/c.txt", "sea"u8.ToArray()));
         File.WriteAllBytes(Path.Combine(game, "x64a.rpf"), outer);
 
         using var files = new GameFiles(game, Keys);
@@ -65,7 +70,7 @@ public class GameTests
 
         Assert.Equal(new GameListing("update", true, false, 0), files.List("")[0]);
         Assert.Contains(new GameListing("x64a.rpf", false, true, outer.Length), files.List(""));
-        Assert.Equal(["a.txt", "inner.rpf"], files.List("x64a.rpf/data").Select(l => l.Name));
+        Assert.Equal(["z", "a.txt", "inner.rpf"], files.List("x64a.rpf/data").Select(l => l.Name));
         Assert.Equal([new GameListing("b.txt", false, false, 3)], files.List("x64a.rpf/data/inner.rpf/deep"));
 
         Assert.Throws<ArgumentException>(() => files.Read("../outside.txt"));
@@ -124,6 +129,9 @@ public class GameTests
             new F("x64/models.rpf", Make.Rpf("models.rpf", RpfEncryption.None, Keys, new F("b.ytd", Ytd(6))))));
         Directory.CreateDirectory(Path.Combine(game, "mods"));
         File.WriteAllBytes(Path.Combine(game, "mods", "x64a.rpf"), Make.Rpf("x64a.rpf", RpfEncryption.None, Keys, new F("a.ytd", Ytd(7))));
+        // An NG copy whose name the hash cannot take is skipped like any unreadable archive.
+        File.WriteAllBytes(Path.Combine(game, "update", "update - \u30b3\u30d4\u30fc.rpf"),
+            Make.Rpf("update.rpf", RpfEncryption.Ng, Keys, new F("a.ytd", Ytd(8))));
 
         var all = GameIndex.Build(game, Keys, new HashSet<string> { "ytd" });
         Assert.Equal(

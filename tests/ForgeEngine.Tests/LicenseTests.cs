@@ -84,6 +84,8 @@ public class LicenseTests
     [InlineData(HttpStatusCode.Unauthorized, """{"error":"revoked"}""", WorkerAnswer.Revoked)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"plan"}""", WorkerAnswer.NoPlan)]
     [InlineData(HttpStatusCode.Forbidden, """{"error":"other"}""", WorkerAnswer.Refused)]
+    [InlineData(HttpStatusCode.Forbidden, """{"error":5}""", WorkerAnswer.Refused)]
+    [InlineData(HttpStatusCode.Unauthorized, "[]", WorkerAnswer.Refused)]
     public async Task Worker_refusals_map_to_their_answers(HttpStatusCode code, string body, WorkerAnswer answer)
     {
         var check = new LeaseCheck(new LeaseClient(new HttpClient(Handler.Json(code, body)), "http://127.0.0.1:9"), Make.Temp(), ServerKey);

@@ -122,10 +122,10 @@ public sealed record GameInstall(string Folder)
                 if (seen.Add(folder.TrimEnd('\\', '/')))
                 {
                     games.Add(new GameCandidate(folder.TrimEnd('\\', '/'), IsLegacy(folder)));
-                    // The continue is inside the Add check, so a folder seen a second time falls
-                    // through and has its children queued again.
-                    continue;
                 }
+
+                // A game folder reached a second time is not walked either.
+                continue;
             }
 
             // With the default depth of 6, a folder six levels below a root is checked but not
@@ -333,13 +333,13 @@ public sealed record GameInstall(string Folder)
                 return null;
             }
 
-            // A non-string InstallLocation makes GetString throw InvalidOperationException, which
-            // is not caught here.
+            // A non-string name or folder makes GetString throw InvalidOperationException, caught
+            // below as none.
             return root.TryGetProperty("InstallLocation", out var loc) && loc.GetString() is { Length: > 0 } s
                 ? s.TrimEnd('\\', '/')
                 : null;
         }
-        catch (System.Text.Json.JsonException)
+        catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
         {
             return null;
         }

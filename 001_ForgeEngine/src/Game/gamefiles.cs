@@ -55,7 +55,7 @@ public sealed class GameFiles : IDisposable
             ? (RpfDirectoryEntry)archive.Root
             : archive.Find(inside) as RpfDirectoryEntry) ?? throw new DirectoryNotFoundException("not a folder: " + path);
 
-        return folder.Children.Select(c => c switch
+        return folder.Children.OrderBy(c => c is RpfDirectoryEntry ? 0 : 1).Select(c => c switch
         {
             RpfDirectoryEntry => new GameListing(c.Name, true, false, 0),
             RpfBinaryEntry b  => new GameListing(c.Name, false, b.IsArchive, b.UncompressedSize),

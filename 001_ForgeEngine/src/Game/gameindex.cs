@@ -42,7 +42,7 @@ public static class GameIndex
                 // the later one found winning.
                 ranks[PackName(full)] = DlcOrder(a);
             }
-            catch (Exception e) when (e is RpfException or IOException or UnauthorizedAccessException or KeysMissingException)
+            catch (Exception e) when (e is RpfException or IOException or UnauthorizedAccessException or KeysMissingException or ArgumentException)
             { }
         }
 
@@ -57,7 +57,7 @@ public static class GameIndex
 
             RpfArchive a;
             try { a = RpfArchive.Open(GameFiles.Untouched(path), keys, Path.GetFileName(path)); }
-            catch (Exception e) when (e is RpfException or IOException or UnauthorizedAccessException or KeysMissingException) { continue; }
+            catch (Exception e) when (e is RpfException or IOException or UnauthorizedAccessException or KeysMissingException or ArgumentException) { continue; }
             // Base archives rank 0 and update.rpf 1; a DLC of order r gets 2 + 2r, leaving the odd
             // value 3 + 2r for its dlc_patch files. Order 5 gives 12 for the pack and 13 for its
             // patch.

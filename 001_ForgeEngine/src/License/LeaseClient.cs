@@ -52,11 +52,13 @@ public sealed class LeaseClient(HttpClient http, string baseUrl)
         try
         {
             using var d = JsonDocument.Parse(await r.Content.ReadAsByteArrayAsync(stop));
-            // An unknown reason or a non-string error maps to Refused.
+            // An unknown reason maps to Refused; a non-string error, or a body that is no object,
+            // makes the reads throw InvalidOperationException, also Refused.
             return d.RootElement.TryGetProperty("error", out var e) ? e.GetString() switch
             { "expired" => WorkerAnswer.Expired, "revoked" => WorkerAnswer.Revoked, "plan" => WorkerAnswer.NoPlan,
               _ => WorkerAnswer.Refused } : WorkerAnswer.Refused;
         }
         catch (JsonException) { return WorkerAnswer.Unreachable; }
+        catch (InvalidOperationException) { return WorkerAnswer.Refused; }
     }
 }

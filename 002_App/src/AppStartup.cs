@@ -1,5 +1,7 @@
 using System.Windows.Forms;
+using Forge.Engine;
 using Strings;
+using Velopack;
 
 namespace App;
 
@@ -26,11 +28,13 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        Velopack.VelopackApp.Build()
+        VelopackApp.Build()
             .OnBeforeUninstallFastCallback(_ =>
             {
-                SplashRunner.Run();
+                // Velopack cuts off a fast hook after 30 seconds, and the splash and its warning can
+                // take longer, so the run-at-login value is removed first.
                 Startup2.RemoveAutoStart();
+                SplashRunner.Run();
             })
             .Run();
 
@@ -48,27 +52,34 @@ internal static class Program
         }
         catch (ArgumentException ex)
         {
-            System.Windows.Forms.MessageBox.Show(ex.Message, StringTable.GetString83(),
-                System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            MessageBox.Show(ex.Message, StringTable.GetString83(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 2;
         }
 
         options = IntegrityChecker.ClearDevOverrides(options);
         // Startup2 looks for this mutex to leave the session to the open window.
         using var appMutex = new Mutex(false, StringTable.GetString214());
-        // The same data root the bridge uses; a window already holding it is asked to show itself.
-        string store = AppPaths.ResolveDataPath(options.SelftestOut == null ? null : Path.GetDirectoryName(options.SelftestOut));
-        using Mutex? held = Forge.Engine.StoreLock.Take(store, TimeSpan.Zero);
+        // The same data root the bridge uses (the self-test output's folder, null without one); a
+        // window already holding it is asked to show itself. The login-time check's window hears no
+        // such ask, so while the check runs this start waits for the lock; the check gives way once
+        // the app mutex exists.
+        string store = AppPaths.ResolveDataPath(Path.GetDirectoryName(options.SelftestOut)!);
+        using Mutex? held = StoreLock.Take(store, Startup2.Checking ? Timeout.InfiniteTimeSpan : TimeSpan.Zero);
         if (held == null)
         {
-            Forge.Engine.StoreLock.AskShow(store);
+            StoreLock.AskShow(store);
             return 0;
         }
 
         AppStartup.ConfigureApplication();
-        Startup2.SetAutoStart();
+        // Only the installed app registers itself to run at login; a dev build does not.
+        if (AppUpdater.Installed)
+        {
+            Startup2.SetAutoStart();
+        }
+
         using var form = new HostForm(options);
-        System.Windows.Forms.Application.Run(form);
+        Application.Run(form);
         return form.ExitCode;
     }
 }

@@ -183,4 +183,4 @@ internal static class AppUpdater
 }
 
 /// <summary>The update status: whether the app is installed, its version and the one available.</summary>
-internal sealed record gm<T1, T2, T3>(T1 installed, T2 current, T3 available);
+internal sealed record @gm<T1, T2, T3>(T1 installed, T2 current, T3 available);

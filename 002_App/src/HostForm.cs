@@ -261,7 +261,8 @@ internal sealed class HostForm : Form
             CoreWebView2Deferral deferral = e.GetDeferral();
             try
             {
-                CoreWebView2 child = await WebViewForm.CreateAsync(this, wv.Environment, dist!, origin, OpenRoute);
+                CoreWebView2 child = await WebViewForm.CreateAsync(this, wv.Environment, dist, origin, OpenRoute,
+                    wv.Settings.AreDevToolsEnabled);
                 e.NewWindow = child;
             }
             catch

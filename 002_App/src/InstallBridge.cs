@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -968,19 +969,19 @@ internal sealed class InstallBridge : IDisposable
     {
         string route = uri.AbsolutePath.Substring(StringTable.GetString395().Length);
         _routes ??= Routes();
-        return _routes.TryGetValue(route, out Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>? handler)
+        return _routes.TryGetValue(route, out Func<NameValueCollection, byte[], Task<HttpResponse>>? handler)
             ? await handler(System.Web.HttpUtility.ParseQueryString(uri.Query), body)
             : HttpResponse.Error(404, StringTable.GetString61(), StringTable.GetString547() + route);
     }
 
-    private Dictionary<string, Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>>? _routes;
+    private Dictionary<string, Func<NameValueCollection, byte[], Task<HttpResponse>>>? _routes;
 
-    private Dictionary<string, Func<System.Collections.Specialized.NameValueCollection, byte[], Task<HttpResponse>>> Routes()
+    private Dictionary<string, Func<NameValueCollection, byte[], Task<HttpResponse>>> Routes()
     {
         static Task<HttpResponse> Done(object value) => Task.FromResult(HttpResponse.Json(value, 200));
         static Task<HttpResponse> Raw(byte[] data) => Task.FromResult(HttpResponse.Bytes(data));
-        static string Arg(System.Collections.Specialized.NameValueCollection q) => q[StringTable.GetString541()] ?? StringTable.GetString40();
-        static string? Job(System.Collections.Specialized.NameValueCollection q) => q[StringTable.GetString542()];
+        static string Arg(NameValueCollection q) => q[StringTable.GetString541()] ?? StringTable.GetString40();
+        static string? Job(NameValueCollection q) => q[StringTable.GetString542()];
         var ok = new { ok = true };
         return new(StringComparer.Ordinal)
         {
@@ -989,7 +990,11 @@ internal sealed class InstallBridge : IDisposable
             [StringTable.GetString146()] = async (_, _) => { await (_detect = StartDetect()); return HttpResponse.Json(Status(), 200); },
             [StringTable.GetString147()] = (_, _) => { QuitRequested?.Invoke(); return Done(ok); },
             [StringTable.GetString148()] = (_, _) => { ShowRequested?.Invoke(); return Done(ok); },
-            [StringTable.GetString149()] = (q, _) => { HoldOnClose = bool.TryParse(q[StringTable.GetString546()], out bool hold) && hold; return Done(ok); },
+            [StringTable.GetString149()] = (q, _) =>
+            {
+                HoldOnClose = bool.TryParse(q[StringTable.GetString546()], out bool hold) && hold;
+                return Done(ok);
+            },
             [StringTable.GetString150()] = (_, b) => { CheckDone?.Invoke(Encoding.UTF8.GetString(b)); return Done(ok); },
             [StringTable.GetString151()] = (q, _) => SelftestShot?.Invoke(Arg(q))
                 ?? Task.FromResult(HttpResponse.Error(404, StringTable.GetString61(), StringTable.GetString391())),
@@ -998,8 +1003,19 @@ internal sealed class InstallBridge : IDisposable
             [StringTable.GetString154()] = (_, _) => Done(ProcessStatus()),
             // game
             [StringTable.GetString155()] = (_, _) => Done(FindGames()),
-            [StringTable.GetString156()] = async (q, _) => HttpResponse.Json(ListCandidates(
-                await Task.Run(() => GameInstall.SearchDrives(null, 6, BackgroundJobs.TokenOf(Job(q) ?? StringTable.GetString40())))), 200),
+            [StringTable.GetString156()] = async (q, _) =>
+            {
+                string job = Job(q) ?? StringTable.GetString40();
+                try
+                {
+                    CancellationToken stop = BackgroundJobs.TokenOf(job);
+                    return HttpResponse.Json(ListCandidates(await Task.Run(() => GameInstall.SearchDrives(null, 6, stop))), 200);
+                }
+                finally
+                {
+                    BackgroundJobs.End(job);
+                }
+            },
             [StringTable.GetString157()] = (q, _) => SelectGameFolderAsync(q[StringTable.GetString541()]),
             [StringTable.GetString158()] = (_, _) => BrowseKeyFolderAsync(),
             [StringTable.GetString159()] = (_, _) => BrowseCodeWalkerFolderAsync(),
@@ -1008,15 +1024,11 @@ internal sealed class InstallBridge : IDisposable
             [StringTable.GetString162()] = (q, _) => Raw(ReadArchiveEntry(Arg(q))),
             [StringTable.GetString163()] = (q, _) => Task.FromResult(IndexGame(Arg(q))),
             [StringTable.GetString164()] = (q, b) => DiffArchiveAsync(Arg(q), b),
-            [StringTable.GetString165()] = async (_, b) =>
-            {
-                // The window holds in the tray while the install runs.
-                HoldOnClose = true;
-                try { return await InstallPackAsync(b); }
-                finally { HoldOnClose = false; }
-            },
-            [StringTable.GetString166()] = (_, b) => RestoreFilesAsync(b.Length == 0 ? null : JsonSerializer.Deserialize<string[]>(b, Json)),
-            [StringTable.GetString167()] = (_, _) => Done(new ChangeTracker((_install ?? throw new DirectoryNotFoundException(StringTable.GetString101())).Folder).GetStatuses()),
+            [StringTable.GetString165()] = (_, b) => InstallPackAsync(b),
+            [StringTable.GetString166()] = (_, b) =>
+                RestoreFilesAsync(b.Length == 0 ? null : JsonSerializer.Deserialize<string[]>(b, Json)),
+            [StringTable.GetString167()] = (_, _) => Done(new ChangeTracker(
+                (_install ?? throw new DirectoryNotFoundException(StringTable.GetString101())).Folder).GetStatuses()),
             // live files
             [StringTable.GetString168()] = async (q, _) => LiveFilePath(Arg(q)) is { } live && File.Exists(live)
                 ? HttpResponse.Bytes(await File.ReadAllBytesAsync(live))
@@ -1069,9 +1081,12 @@ internal sealed class InstallBridge : IDisposable
             // packs
             [StringTable.GetString181()] = (_, _) => Raw(PackIndex.Value.Active.Json),
             [StringTable.GetString182()] = async (_, _) =>
-                HttpResponse.Json(await PackIndex.Value.RefreshAsync(Http, PacksUrl, LicenseKeyStore.Load() ?? StringTable.GetString40(), true), 200),
-            [StringTable.GetString183()] = (_, _) => Done(Downloader.Kept().Select(k => new { sha256 = k.Sha256, size = k.Size }).ToArray()),
-            [StringTable.GetString184()] = (_, b) => Done(new { freed = Downloader.Drop(JsonSerializer.Deserialize<string[]>(b, Json) ?? []) }),
+                HttpResponse.Json(await PackIndex.Value.RefreshAsync(Http, PacksUrl,
+                    LicenseKeyStore.Load() ?? StringTable.GetString40(), true), 200),
+            [StringTable.GetString183()] = (_, _) =>
+                Done(Downloader.Kept().Select(k => new { sha256 = k.Sha256, size = k.Size }).ToArray()),
+            [StringTable.GetString184()] = (_, b) =>
+                Done(new { freed = Downloader.Drop(JsonSerializer.Deserialize<string[]>(b, Json) ?? []) }),
             [StringTable.GetString185()] = (_, _) => Done(new { done = Downloader.Progress.Done, of = Downloader.Progress.Of }),
             [StringTable.GetString186()] = (q, _) => { BackgroundJobs.Cancel(Job(q) ?? StringTable.GetString40()); return Done(ok); },
             [StringTable.GetString187()] = (_, _) => ReadSignedFileAsync(false),

@@ -13,12 +13,13 @@ internal static class SplashRunner
     private const string FailedRemovalNotice = "グラフィックと MODS を外せませんでした。FiveM.app の中に残っています。";
 
     /// <summary>
-    /// Runs the check behind the splash, says when the removal was blocked or failed, and clears
-    /// the temporary extraction.
+    /// Runs the check behind the splash, clears the temporary extraction, and says when the
+    /// removal was blocked or failed; the clearing comes first, since a warning waits for the user.
     /// </summary>
     public static void Run()
     {
         var verdict = RunSplash();
+        DeleteTemporaryExtraction();
         if (verdict == StringTable.GetString306())
         {
             ShowWarning(BlockedRemovalNotice);
@@ -27,8 +28,6 @@ internal static class SplashRunner
         {
             ShowWarning(FailedRemovalNotice);
         }
-
-        DeleteTemporaryExtraction();
     }
 
     private static string RunSplash()

@@ -9,8 +9,8 @@ internal sealed class WebViewForm : Form
 {
     private readonly WebView2 web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.Black };
 
-    public static async Task<CoreWebView2> CreateAsync(HostForm owner, CoreWebView2Environment env, string[] dist,
-        string origin, Action<string> openRoute)
+    public static async Task<CoreWebView2> CreateAsync(HostForm owner, CoreWebView2Environment env, string[]? dist,
+        string origin, Action<string> openRoute, bool devTools)
     {
         var form = new WebViewForm
         {
@@ -26,9 +26,14 @@ internal sealed class WebViewForm : Form
 
         CoreWebView2 wv = form.web.CoreWebView2;
         wv.Settings.IsStatusBarEnabled = false;
-        // The same files and filter as the main window: the popup reads only what it ships.
-        wv.AddWebResourceRequestedFilter(origin + StringTable.GetString405(), CoreWebView2WebResourceContext.All);
-        wv.WebResourceRequested += (_, e) => e.Response = ResourceServer.BuildResponse(env, dist, new Uri(e.Request.Uri));
+        wv.Settings.AreDevToolsEnabled = devTools;
+        // The same files and filter as the main window: the popup reads only what it ships. With a
+        // dev URL there are none, and its pages come from the dev server.
+        if (dist != null)
+        {
+            wv.AddWebResourceRequestedFilter(origin + StringTable.GetString405(), CoreWebView2WebResourceContext.All);
+            wv.WebResourceRequested += (_, e) => e.Response = ResourceServer.BuildResponse(env, dist, new Uri(e.Request.Uri));
+        }
         wv.NavigationStarting += (_, e) =>
         {
             if (e.Uri.Equals(origin, StringComparison.OrdinalIgnoreCase) ||

@@ -393,7 +393,7 @@ internal sealed class HostForm : Form
     /// <summary>
     /// Matching is case-insensitive and also accepts the bare origin.
     /// </summary>
-    private bool IsLocal(string uri) =>
+    internal bool IsLocal(string uri) =>
         uri.Equals(origin, StringComparison.OrdinalIgnoreCase) ||
         uri.StartsWith(origin + StringTable.GetString87(), StringComparison.OrdinalIgnoreCase);
 

@@ -982,6 +982,13 @@ internal sealed class InstallBridge : IDisposable
         static Task<HttpResponse> Raw(byte[] data) => Task.FromResult(HttpResponse.Bytes(data));
         static string Arg(NameValueCollection q) => q[StringTable.GetString541()] ?? StringTable.GetString40();
         static string? Job(NameValueCollection q) => q[StringTable.GetString542()];
+        // Runs with the job's token and ends the job after, so a cancelled id can be used again.
+        static async Task<HttpResponse> InJob(NameValueCollection q, Func<CancellationToken, Task<HttpResponse>> run)
+        {
+            string job = Job(q) ?? StringTable.GetString40();
+            try { return await run(BackgroundJobs.TokenOf(job)); }
+            finally { BackgroundJobs.End(job); }
+        }
         var ok = new { ok = true };
         return new(StringComparer.Ordinal)
         {
@@ -1003,19 +1010,8 @@ internal sealed class InstallBridge : IDisposable
             [StringTable.GetString154()] = (_, _) => Done(ProcessStatus()),
             // game
             [StringTable.GetString155()] = (_, _) => Done(FindGames()),
-            [StringTable.GetString156()] = async (q, _) =>
-            {
-                string job = Job(q) ?? StringTable.GetString40();
-                try
-                {
-                    CancellationToken stop = BackgroundJobs.TokenOf(job);
-                    return HttpResponse.Json(ListCandidates(await Task.Run(() => GameInstall.SearchDrives(null, 6, stop))), 200);
-                }
-                finally
-                {
-                    BackgroundJobs.End(job);
-                }
-            },
+            [StringTable.GetString156()] = (q, _) => InJob(q, async stop =>
+                HttpResponse.Json(ListCandidates(await Task.Run(() => GameInstall.SearchDrives(null, 6, stop))), 200)),
             [StringTable.GetString157()] = (q, _) => SelectGameFolderAsync(q[StringTable.GetString541()]),
             [StringTable.GetString158()] = (_, _) => BrowseKeyFolderAsync(),
             [StringTable.GetString159()] = (_, _) => BrowseCodeWalkerFolderAsync(),
@@ -1046,27 +1042,18 @@ internal sealed class InstallBridge : IDisposable
                 return Done(ok);
             },
             [StringTable.GetString175()] = (q, _) => Done(new { sha256 = Hashes.Of(ResolveAppPath(Arg(q))) }),
-            [StringTable.GetString176()] = async (q, _) =>
+            [StringTable.GetString176()] = (q, _) => InJob(q, async stop =>
             {
-                string job = Job(q) ?? StringTable.GetString40();
-                try
-                {
-                    CancellationToken stop = BackgroundJobs.TokenOf(job);
-                    string target = ResolveAppPath(Arg(q));
-                    Downloader.Key = LicenseKeyStore.Load();
-                    string source = await FetchPackFileAsync(q[StringTable.GetString543()] ?? StringTable.GetString40(),
-                        q[StringTable.GetString544()] ?? StringTable.GetString40(), q[StringTable.GetString545()], stop);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    long bytes = await FileCopy.ToPartAsync(source, target + StringTable.GetString57(), stop);
-                    File.Move(target + StringTable.GetString57(), target, true);
-                    _stamps.Saw(target);
-                    return HttpResponse.Json(new { bytes }, 200);
-                }
-                finally
-                {
-                    BackgroundJobs.End(job);
-                }
-            },
+                string target = ResolveAppPath(Arg(q));
+                Downloader.Key = LicenseKeyStore.Load();
+                string source = await FetchPackFileAsync(q[StringTable.GetString543()] ?? StringTable.GetString40(),
+                    q[StringTable.GetString544()] ?? StringTable.GetString40(), q[StringTable.GetString545()], stop);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                long bytes = await FileCopy.ToPartAsync(source, target + StringTable.GetString57(), stop);
+                File.Move(target + StringTable.GetString57(), target, true);
+                _stamps.Saw(target);
+                return HttpResponse.Json(new { bytes }, 200);
+            }),
             // data files
             [StringTable.GetString177()] = (q, _) => ReadStampedAsync(ResolveDataFile(Arg(q))),
             [StringTable.GetString178()] = (q, b) => WriteStampedAsync(ResolveDataFile(Arg(q)), b),
@@ -1112,13 +1099,11 @@ internal sealed class InstallBridge : IDisposable
             },
             // updates
             [StringTable.GetString195()] = async (_, _) => HttpResponse.Json(await AppUpdater.GetUpdateStatusAsync(), 200),
-            [StringTable.GetString196()] = async (q, _) =>
+            [StringTable.GetString196()] = (q, _) => InJob(q, async stop =>
             {
-                string job = Job(q) ?? StringTable.GetString40();
-                try { await AppUpdater.DownloadAndApplyAsync(true, BackgroundJobs.TokenOf(job)); }
-                finally { BackgroundJobs.End(job); }
+                await AppUpdater.DownloadAndApplyAsync(true, stop);
                 return HttpResponse.Json(ok, 200);
-            },
+            }),
             [StringTable.GetString197()] = (_, _) => Done(new { percent = AppUpdater.Percent }),
         };
     }

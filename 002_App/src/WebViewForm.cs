@@ -36,8 +36,7 @@ internal sealed class WebViewForm : Form
         }
         wv.NavigationStarting += (_, e) =>
         {
-            if (e.Uri.Equals(origin, StringComparison.OrdinalIgnoreCase) ||
-                e.Uri.StartsWith(origin + StringTable.GetString87(), StringComparison.OrdinalIgnoreCase))
+            if (owner.IsLocal(e.Uri))
             {
                 return;
             }

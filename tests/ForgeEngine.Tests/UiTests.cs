@@ -77,6 +77,8 @@ public class UiTests
         Assert.False(await sets.FetchAsync(new HttpClient(server), "http://127.0.0.1:9/", bundled, 4, inUse));
 
         Assert.Equal(Path.Combine(root, "5"), sets.Pick(bundled, 4)!.Value.Dir);
+        // Without the bundled folder the set lacks its index page.
+        Assert.Null(sets.Pick(null, 4));
         Assert.Null(sets.Pick(bundled, 5));
         // A good index copied under another serial's folder is not taken.
         Directory.CreateDirectory(Path.Combine(root, "6"));

@@ -32,9 +32,16 @@ public sealed partial class Jobs
             // Sources are cancelled but not removed, so tokens fetched later for these ids come
             // back already cancelled.
             foreach (var job in all.Values)
-                job.Cancel();
+                Stop(job);
         }
-        else if (IsId(id)) all.GetOrAdd(id, _ => new CancellationTokenSource()).Cancel();
+        else if (IsId(id)) Stop(all.GetOrAdd(id, _ => new CancellationTokenSource()));
+    }
+
+    /// <summary>A source that End disposed meanwhile belongs to a job that is over, so there is nothing to cancel.</summary>
+    private static void Stop(CancellationTokenSource job)
+    {
+        try { job.Cancel(); }
+        catch (ObjectDisposedException) { }
     }
 
     /// <summary>

@@ -93,11 +93,11 @@ public sealed class UiSets(string root, byte[]? publicKey, Version app, IReadOnl
     }
 
     /// <summary>File source preference: pulled serial, bundled serial.</summary>
-    private static string? Find(UiFile f, string own, string bundled)
+    private static string? Find(UiFile f, string own, string? bundled)
     {
-        // The pulled directory is tried first, then the bundled one; a file counts only when both
-        // size and hash match.
-        foreach (var dir in new[] { own, bundled })
+        // The pulled directory is tried first, then the bundled one where there is one; a file
+        // counts only when both size and hash match.
+        foreach (var dir in new[] { own, bundled }.OfType<string>())
         {
             var path = Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar));
             var info = new FileInfo(path);

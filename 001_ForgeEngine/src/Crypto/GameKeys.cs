@@ -33,13 +33,14 @@ public sealed class GameKeys
         && NgDecryptTables.All(r => r is { Length: 16 } && r.All(t => t is { Length: HashLutLength }))
         && HashLut is { Length: HashLutLength };
 
-    /// <summary>These keys, with whatever they lack taken from <paramref name="other"/>.</summary>
+    /// <summary>These keys, with whatever they lack taken from <paramref name="other"/>; an NG set that is not
+    /// whole takes each part that <paramref name="other"/> has.</summary>
     public GameKeys With(GameKeys other) => new()
     {
         Aes = HasAes ? Aes : other.Aes,
-        NgKeys = NgKeys ?? other.NgKeys,
-        NgDecryptTables = NgDecryptTables ?? other.NgDecryptTables,
-        HashLut = HashLut ?? other.HashLut,
+        NgKeys = HasNg ? NgKeys : other.NgKeys ?? NgKeys,
+        NgDecryptTables = HasNg ? NgDecryptTables : other.NgDecryptTables ?? NgDecryptTables,
+        HashLut = HasNg ? HashLut : other.HashLut ?? HashLut,
         AwcKey = HasAwc ? AwcKey : other.AwcKey,
     };
 

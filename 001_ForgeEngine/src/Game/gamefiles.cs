@@ -146,9 +146,11 @@ public sealed class GameFiles : IDisposable
         lock (gate)
         {
             // A tool swapping update.rpf in must not be papered over by the copy we opened first.
+            // The dropped archives are disposed with this object, since another thread may still
+            // be reading one.
             if (archives.ContainsKey(key) && stamps.TryGetValue(key, out var then) && then != stamp)
             {
-                foreach (var a in archives.Values) a.Dispose();
+                dropped.AddRange(archives.Values);
                 archives.Clear();
                 stamps.Clear();
             }
@@ -164,6 +166,7 @@ public sealed class GameFiles : IDisposable
         }
     }
 
+    readonly List<RpfArchive> dropped = new List<RpfArchive>();
     readonly Dictionary<string, (long Size, DateTime Modified)> stamps = new Dictionary<string, (long, DateTime)>(StringComparer.Ordinal);
 
     /// <summary>
@@ -275,8 +278,9 @@ public sealed class GameFiles : IDisposable
     {
         lock (gate)
         {
-            foreach (var a in archives.Values) a.Dispose();
+            foreach (var a in archives.Values.Concat(dropped)) a.Dispose();
             archives.Clear();
+            dropped.Clear();
             stamps.Clear();
         }
     }

@@ -139,7 +139,7 @@ sealed class ChangeTracker
                  dir = Path.GetDirectoryName(dir))
                 Directory.Delete(dir);
         }
-        catch (IOException) { /* removing backups must not fail the revert */ }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* removing backups must not fail the revert */ }
     }
 
     public object[] GetStatuses() => LoadChanges().Select(c =>

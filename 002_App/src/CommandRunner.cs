@@ -84,6 +84,7 @@ internal static class CommandRunner
 			}
 			if (process is null)
 				return new(false, StringTable.GetString383(), []);
+			using var started = process;
 
 			await process.WaitForExitAsync();
 			var resultPath = ResultPath(jobPath);

@@ -356,12 +356,13 @@ internal sealed class InstallBridge : IDisposable
                 throw new FileNotFoundException(archive + StringTable.GetString114());
             // When the pack asks for the original, the tracked backup is patched instead of the
             // installed file, provided OriginalBackup finds the installed copy still unchanged.
-            // Otherwise it falls back to the file on disk.
+            // Otherwise it falls back to the file on disk. Either way it is read and written under
+            // the game archive's name, which its key follows.
             if (manifest.Original)
                 source = OriginalBackup(install, archive) ?? source;
 
             var changed = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-            using (RpfArchive rpf = RpfArchive.Open(source, _game, null))
+            using (RpfArchive rpf = RpfArchive.Open(source, _game, Path.GetFileName(archive)))
             {
                 foreach (InstallFile file in group)
                 {
@@ -383,7 +384,7 @@ internal sealed class InstallBridge : IDisposable
             // copy job, which carries its hash.
             string output = Path.Combine(staging, archive.Replace('/', '\\'));
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-            RpfPatcher.Replace(source, changed, _game, output, Path.GetFileName(source));
+            RpfPatcher.Replace(source, changed, _game, output, Path.GetFileName(archive));
             copies.Add(new CommandRunner.Copy(output, archive, CommandRunner.Sha256(output)));
         }
         return copies;
